@@ -21,10 +21,10 @@ namespace doipsec
     }
     internal class Program
     {
-        const string powershell = @"C:\Windows\System32\WindowsPowerShell\v1.0\powershell.exe";
-        const string netsh = @"C:\Windows\System32\netsh.exe";
-        const string hosts = @"C:\Windows\System32\Drivers\etc\hosts";
-        const string certutil = @"C:\Windows\System32\certutil.exe";
+        static readonly string powershell = ConfigurationManager.AppSettings["powershell"] ?? @"C:\Windows\System32\WindowsPowerShell\v1.0\powershell.exe";
+        static readonly string netsh = ConfigurationManager.AppSettings["netsh"] ?? @"C:\Windows\System32\netsh.exe";
+        static readonly string hosts = ConfigurationManager.AppSettings["hosts"] ?? @"C:\Windows\System32\Drivers\etc\hosts";
+        static readonly string certutil = ConfigurationManager.AppSettings["certutil"] ?? @"C:\Windows\System32\certutil.exe";
 
         static int Port { get; set; } = 1540;
         static int RegPort { get; set; } = 1541;
