@@ -146,15 +146,16 @@ namespace doipsec.Tests
         [Fact]
         public void AddServerToHosts()
         {
+            string withSrv1 = "127.0.0.1 localhost\n\n127.0.0.2 srv1\n";
             DoIPSec("srv1", "/NOCERT", "/8");
-            Assert.Equal("127.0.0.1 localhost\n\n127.0.0.2 srv1\n", HostFile("hosts"));
+            Assert.Equal(withSrv1, HostFile("hosts"));
 
             string output = DoIPSec("srv1", "/NOCERT", "/8");
             Assert.Contains("Сервер srv1 в HOSTS уже задан", output);
-            Assert.Equal("127.0.0.1 localhost\n\n127.0.0.2 srv1\n", HostFile("hosts"));
+            Assert.Equal(withSrv1, HostFile("hosts"));
 
             DoIPSec("srv2", "/NOCERT", "/NOHOSTS", "/8");
-            Assert.Equal("127.0.0.1 localhost\n\n127.0.0.2 srv1\n", HostFile("hosts"));
+            Assert.Equal(withSrv1, HostFile("hosts"));
         }
 
         [Fact]
