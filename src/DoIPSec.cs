@@ -498,6 +498,8 @@ namespace doipsec
                     if (lines[i].StartsWith("---------"))
                     {
                         string l = lines[i - 1].Trim().Split(' ').Last();
+                        if (!l.StartsWith("ZalvaVel1C"))
+                            continue;
                         rulenames.Add(l);
                         O("Найдено правило " + l);
                     }

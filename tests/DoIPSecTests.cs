@@ -85,11 +85,12 @@ namespace doipsec.Tests
             string output = DoIPSec("srv1", "/NOCERT", "/7", "/VERBOSE");
             Assert.Contains("/netsh advfirewall consec add rule name=ZalvaVel1Csrv1 endpoint1=any endpoint2=127.0.0.2 action=requireinrequireout mode=transport type=static port1=any port2=1640,1641,1650,1651,1652,1653 protocol=tcp ", output);
             Assert.Equal("ZalvaVel1Csrv1\n", HostFile("netsh-rules"));
+            File.AppendAllText(Path.Combine(dir, "netsh-rules"), "OtherRule\n");
 
             output = DoIPSec("/REMOVE", "/7");
             Assert.Contains("Найдено правило ZalvaVel1Csrv1", output);
             Assert.EndsWith("netsh advfirewall consec delete rule name=ZalvaVel1Csrv1\n", TakeLog());
-            Assert.Equal("", HostFile("netsh-rules"));
+            Assert.Equal("OtherRule\n", HostFile("netsh-rules"));
         }
 
         [Fact]
