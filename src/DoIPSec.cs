@@ -483,11 +483,11 @@ namespace doipsec
                 while (!proc.StandardOutput.EndOfStream)
                 {
                     var s = proc.StandardOutput.ReadLine();
-                    var bb = Encoding.UTF8.GetBytes(s);
-                    var dd = Encoding.Convert(Encoding.UTF8,
+                    var utf8Bytes = Encoding.UTF8.GetBytes(s);
+                    var oemBytes = Encoding.Convert(Encoding.UTF8,
                                      Encoding.GetEncoding(866),
-                                     bb);
-                    s = Encoding.UTF8.GetString(dd);
+                                     utf8Bytes);
+                    s = Encoding.UTF8.GetString(oemBytes);
                     lines.Add(s);
                 }
 
@@ -550,14 +550,14 @@ namespace doipsec
             baseargs += "}\r\n";
             baseargs += "Remove-NetIPSecRule -Name Zalvavel1C" + Server + (Udp ? "UDP" : "") + " -ErrorAction SilentlyContinue;\r\n";
             baseargs += "New-NetIPsecRule -DisplayName \"Zalvavel1C" + Server + (Udp ? "UDP" : "")  +"\" -Name \"Zalvavel1C" + Server + (Udp ? "UDP" : "") + "\" -Mode Transport -InboundSecurity Require -OutboundSecurity Require -RemoteAddress " + ServerIP + " -Protocol " + (Udp ? "UDP" : "TCP") + " -RemotePort " + portstring + " -Phase1AuthSet ZalvavelAuthSet\r\n";
-            var bytes = Convert.ToBase64String(Encoding.Unicode.GetBytes(baseargs));
+            var encodedCommand = Convert.ToBase64String(Encoding.Unicode.GetBytes(baseargs));
 
             V(baseargs);
             using (Process proc = new Process())
             {
                 proc.StartInfo.FileName = powershell;
                 proc.StartInfo.UseShellExecute = false;
-                proc.StartInfo.Arguments = "-EncodedCommand " + bytes;
+                proc.StartInfo.Arguments = "-EncodedCommand " + encodedCommand;
                 proc.Start();
                 proc.WaitForExit();
                 proc.Close();
@@ -569,13 +569,13 @@ namespace doipsec
             O("Удаление через PowerShell");
             string baseargs = "Remove-NetIPSecRule -Name Zalvavel1C*;\r\n";
             baseargs += "Remove-NetIPSecPhase1AuthSet -Name ZalvavelAuthSet;\r\n";
-            var bytes = Convert.ToBase64String(Encoding.Unicode.GetBytes(baseargs));
+            var encodedCommand = Convert.ToBase64String(Encoding.Unicode.GetBytes(baseargs));
             V(baseargs);
             using (Process proc = new Process())
             {
                 proc.StartInfo.FileName = powershell;
                 proc.StartInfo.UseShellExecute = false;
-                proc.StartInfo.Arguments = "-EncodedCommand " + bytes;
+                proc.StartInfo.Arguments = "-EncodedCommand " + encodedCommand;
                 proc.Start();
                 proc.WaitForExit();
                 proc.Close();
