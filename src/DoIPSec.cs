@@ -606,12 +606,11 @@ namespace doipsec
             }
 
             commands.Add("ipsec static add rule name= ZalvaVel1CRule" + Server + (Udp ? "UDP" : "") + " policy= ZalvaVel1C filterlist= ZalvaVelList" + Server + (Udp ? "UDP" : "") + " filteraction= ZalvaVelAction activate= yes kerberos= no psk= \"NAT_PSK_PLACEHOLDER\" rootca= \"DC=ru, DC=zalvavel, CN=Zalvavel IPSEC CA\"");
-            string[] args = commands.ToArray();
             using (Process proc = new Process())
             {
                 proc.StartInfo.FileName = netsh;
                 proc.StartInfo.UseShellExecute = false;
-                foreach (var arg in args)
+                foreach (var arg in commands)
                 {
                     proc.StartInfo.Arguments = arg;
                     V(proc.StartInfo.FileName + " " + proc.StartInfo.Arguments);
